@@ -89,7 +89,8 @@ public class Form1Tests
         return grid.Rows[index].Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray();
     }
 
-    // Runs the action while a timer closes every message box that opens; returns how many opened.
+    // Runs the action while a timer closes every message box that opens; returns how many opened (a set, as a
+    // closed box stays in OpenForms for a tick or two).
     static int BoxesDuring(Form form, Action action)
     {
         HashSet<Form> boxes = new HashSet<Form>();
