@@ -69,8 +69,8 @@ namespace Tornetec
         }
         private void Form1_Load(object sender, EventArgs e)
         {
-            // Turned off so the discovery thread can read the progress bar and add grid rows
-            // without marshalling to the UI thread.
+            // Turned off so the discovery thread can read the progress bar without marshalling to
+            // the UI thread. Grid rows are added on the UI thread through Invoke.
             Control.CheckForIllegalCrossThreadCalls = false;
             this.Icon = Tornetec.Properties.Resources.Discovery_2;
             this.Text += "    ver " + Application.ProductVersion;
@@ -236,8 +236,18 @@ namespace Tornetec
             ipep = new IPEndPoint(IPAddress.Any, 14675);
             // Binds port 14675 on all interfaces. A second scan opens a new socket on the same
             // port, so the previous one has to be closed first, which the Stop path and the timer
-            // do.
-            newsock = new UdpClient(ipep);
+            // do. Where the port can't be bound, the scan ends and shows the error.
+            try { newsock = new UdpClient(ipep); }
+            catch (SocketException ex)
+            {
+                this.Invoke(new MethodInvoker(delegate
+                {
+                    scanTimer.Stop();
+                    scanButton.Text = "Scan";
+                    MessageBox.Show(ex.Message);
+                }));
+                return;
+            }
 
             // Runs on a worker thread and reads the progress bar directly, which works only
             // because cross-thread checks are turned off in Form1_Load. Receive blocks, so the
@@ -262,13 +272,13 @@ namespace Tornetec
                     string group = words[2];
                     string vers = words[3];
                     if (usage == "CH3HNAS")
-                        newRow(ip, name, group, vers, usage);
+                        this.Invoke(new MethodInvoker(delegate { newRow(ip, name, group, vers, usage); }));
                 }
                 else if (debug == true)
                 {
                     // In debug mode, packets with fewer than four fields are still listed under
                     // their first field so that stray traffic can be seen.
-                    newRow(ip, words[0], "", "", ""); 
+                    this.Invoke(new MethodInvoker(delegate { newRow(ip, words[0], "", "", ""); }));
                 }
             }
             newsock.Close();

@@ -130,13 +130,16 @@ public class Form1Tests
         {
             // discovery() accepts the usage tag that the title begins with.
             string tag = form.Text.Split(' ')[0];
+            DataGridView grid = Grid(form);
+            Thread addedOn = null;
+            grid.RowsAdded += (sender, e) => addedOn = Thread.CurrentThread;
             Send("127.0.0.2", tag, "nas-one", "office", "1.0");
+            Assert.Same(Thread.CurrentThread, addedOn); // rows are added on the form's own thread
             Send("127.0.0.3", tag, "nas-two", "lab", "2.1", "extra");
             Send("127.0.0.2", tag, "nas-one again", "office", "1.0");
             Send("127.0.0.4", "OTHER", "printer", "office", "3.0");
             Send("127.0.0.5", "hello");
 
-            DataGridView grid = Grid(form);
             Assert.Equal(2, grid.Rows.Count);
             Assert.Equal(new[] { "127.0.0.2", "nas-one", "office", "1.0" }, Row(grid, 0));
             Assert.Equal(new[] { "127.0.0.3", "nas-two", "lab", "2.1" }, Row(grid, 1));
@@ -165,6 +168,15 @@ public class Form1Tests
             Assert.Equal("Scan", scan.Text);
             Send("127.0.0.2", form.Text.Split(' ')[0], "nas-one", "office", "1.0");
             Assert.Equal(0, Grid(form).Rows.Count);
+
+            // A scan whose port another program holds ends and shows the error.
+            using (Socket holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                holder.ExclusiveAddressUse = true;
+                holder.Bind(new IPEndPoint(IPAddress.Any, 14675));
+                Assert.Equal(1, BoxesDuring(form, () => { scan.PerformClick(); Pump(500); }));
+            }
+            Assert.Equal("Scan", scan.Text);
         });
     }
 
