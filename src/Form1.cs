@@ -298,7 +298,7 @@ namespace Tornetec
         private void Form1_KeyUp(object sender, KeyEventArgs e)
         {
             // Only letter keys A to Z count, so KeyCode.ToString gives one capital letter per key.
-            if (e.KeyValue >= 65 && e.KeyValue <= 90)
+            if (e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z)
             {
                 TimeSpan increaseTime = System.DateTime.Now.Subtract(PasswordStartTime);
                 // A pause of more than one second between letters restarts the sequence.
