@@ -19,8 +19,8 @@ namespace Tornetec
         IPEndPoint remote;
         Thread discoveryThread = null;
 
-        DateTime PasswordStartTime;
-        int scanTimes = 15;
+        DateTime lastLetterTime;
+        int scanSeconds = 15;
 
         protected override void Dispose(bool disposing)
         {
@@ -60,8 +60,8 @@ namespace Tornetec
         private string[] detectIPs = new string[32];
         
         private bool debug = false;
-        private string Password1 = "TORNETEC";
-        private string Password2 = "";
+        private string debugPassword = "TORNETEC";
+        private string typedLetters = "";
 
         public Form1()
 		{
@@ -87,9 +87,8 @@ namespace Tornetec
 
             this.Controls.Add(progressBar1);
             progressBar1.Minimum = 0;
-            // The timer ticks every 500 ms and adds 1 per tick, so 15 scan times give 30 ticks, a
-            // 15 second scan.
-            progressBar1.Maximum = scanTimes * 2;
+            // The timer ticks every 500 ms and adds 1 per tick, so a scan takes two ticks a second.
+            progressBar1.Maximum = scanSeconds * 2;
             scanTimer.Interval = 500;
             scanTimer.Tick += new EventHandler(scanTimer_Tick);
 
@@ -300,16 +299,16 @@ namespace Tornetec
             // Only letter keys A to Z count, so KeyCode.ToString gives one capital letter per key.
             if (e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z)
             {
-                TimeSpan increaseTime = System.DateTime.Now.Subtract(PasswordStartTime);
+                TimeSpan pause = System.DateTime.Now.Subtract(lastLetterTime);
                 // A pause of more than one second between letters restarts the sequence.
-                if (increaseTime.TotalSeconds > 1.0f) Password2 = "";
+                if (pause.TotalSeconds > 1.0f) typedLetters = "";
 
-                Password2 += e.KeyCode.ToString();
+                typedLetters += e.KeyCode.ToString();
                 // The sequence is checked once it reaches the target length and then cleared
                 // whether it matched or not, so a wrong start needs a full retry.
-                if (Password2.Length == Password1.Length)
+                if (typedLetters.Length == debugPassword.Length)
                 {
-                    if (Password2 == Password1)
+                    if (typedLetters == debugPassword)
                     {
                         // The sequence toggles debug mode. The running scan is stopped or started,
                         // the columns are rebuilt with or without Model, and the layout is redone.
@@ -318,10 +317,10 @@ namespace Tornetec
                         Form1_Shown(sender, e);
                         Form1_Paint(sender, null);
                     }
-                    Password2 = "";
+                    typedLetters = "";
                 }
 
-                PasswordStartTime = System.DateTime.Now;
+                lastLetterTime = System.DateTime.Now;
             }
         }
     }
